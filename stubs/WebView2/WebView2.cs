@@ -95,7 +95,10 @@ namespace Microsoft.Web.WebView2.Core {
 
     public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
     public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
+    // Raised by a page's popups in the real browser; nothing here runs a page's script.
+#pragma warning disable CS0067
     public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
+#pragma warning restore CS0067
 
     public void Navigate(string uri) {
       var starting = new CoreWebView2NavigationStartingEventArgs(uri);
