@@ -103,7 +103,8 @@ public class SitebookTests : IDisposable {
       core.Navigate("http://127.0.0.1:47399/");
       Assert.Equal(new Uri("http://localhost:47399/records"), View(form).Source);
 
-      var popup = new CoreWebView2NewWindowRequestedEventArgs("http://localhost:47399/popup");
+      var popup = (CoreWebView2NewWindowRequestedEventArgs)Activator.CreateInstance(typeof(CoreWebView2NewWindowRequestedEventArgs),
+          BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { "http://localhost:47399/popup" }, null);
       var handlers = (EventHandler<CoreWebView2NewWindowRequestedEventArgs>)typeof(CoreWebView2)
           .GetField("NewWindowRequested", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(core);
       handlers(core, popup);

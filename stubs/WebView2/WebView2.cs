@@ -14,7 +14,7 @@ namespace Microsoft.Web.WebView2.WinForms {
 
   public class WebView2 : Control {
     private readonly Label page = new Label { Dock = DockStyle.Fill };
-    internal Uri source;
+    private Uri source;
 
     public WebView2() {
       Controls.Add(page);
@@ -69,7 +69,7 @@ namespace Microsoft.Web.WebView2.Core {
   }
 
   public class CoreWebView2NavigationStartingEventArgs : EventArgs {
-    public CoreWebView2NavigationStartingEventArgs(string uri) {
+    internal CoreWebView2NavigationStartingEventArgs(string uri) {
       Uri = uri;
     }
 
@@ -78,7 +78,7 @@ namespace Microsoft.Web.WebView2.Core {
   }
 
   public class CoreWebView2NewWindowRequestedEventArgs : EventArgs {
-    public CoreWebView2NewWindowRequestedEventArgs(string uri) {
+    internal CoreWebView2NewWindowRequestedEventArgs(string uri) {
       Uri = uri;
     }
 
