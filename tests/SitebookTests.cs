@@ -29,7 +29,6 @@ public class SitebookTests : IDisposable {
   }
 
   public void Dispose() {
-    SetField(null, "Root", Beside);
     try {
       Directory.Delete(data, true);
     } catch (IOException) {
