@@ -114,7 +114,6 @@ internal class SitebookHost : Form {
     FormClosing += (s, e) => StopServer();
   }
 
-  [DebuggerStepThrough]
   private async Task Start() {
     string saved = SavedServer();
     // A usable saved address skips the bundled server entirely.
@@ -205,7 +204,6 @@ internal class SitebookHost : Form {
     await OpenView();
   }
 
-  [DebuggerStepThrough]
   private async Task OpenView() {
     if (viewReady) {
       View.Source = OriginUri;
