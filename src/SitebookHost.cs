@@ -139,8 +139,8 @@ internal class SitebookHost : Form {
       // This throws only when Windows reports a native machine and none of these match node.exe's
       // type: the native type, this process's reported type, or this executable's own header type.
       // If the native type differs but this executable's header matches node, there is no error.
-      if (IsWow64Process2(Process.GetCurrentProcess().Handle, out ushort faceMachine, out ushort nativeMachine) &&
-          nativeMachine != 0 && nativeMachine != nodeMachine && faceMachine != nodeMachine &&
+      if (IsWow64Process2(Process.GetCurrentProcess().Handle, out ushort processMachine, out ushort nativeMachine) &&
+          nativeMachine != 0 && nativeMachine != nodeMachine && processMachine != nodeMachine &&
           PeMachine(Process.GetCurrentProcess().MainModule.FileName) != nodeMachine) {
         throw new Exception("This Sitebook folder is for a different kind of Windows PC. Intel or AMD needs the Windows-x64 folder. ARM needs the Windows-ARM64 folder.");
       }
