@@ -308,8 +308,7 @@ internal class SitebookHost : Form {
   private static void SaveServer(string value) {
     // The whole file is rewritten each time. Quotes are stripped so that SavedServer's pattern can
     // read the value back.
-    string text = "{\"server\": \"" + value.Replace("\"", "") + "\"}";
-    File.WriteAllText(ConnectionFile, text);
+    File.WriteAllText(ConnectionFile, "{\"server\": \"" + value.Replace("\"", "") + "\"}");
   }
 
   private void AskForServer() {
@@ -343,9 +342,8 @@ internal class SitebookHost : Form {
     // The server is stopped before the relaunch. Close later raises FormClosing, which calls
     // StopServer again; that second call finds the process exited or has its error caught.
     StopServer();
-    ProcessStartInfo startNew = new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = true };
     try {
-      Process.Start(startNew);
+      Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = true });
     } catch {
       // If Windows refused, close anyway; opening Sitebook again starts it.
     }
