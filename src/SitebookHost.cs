@@ -64,7 +64,7 @@ internal class SitebookHost : Form {
       Application.Run(new SitebookHost());
     } catch (Exception error) {
       Environment.ExitCode = 1;
-      MessageBox.Show(error.Message, "Sitebook could not open", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+      MessageBox.Show(error.Message, "Sitebook could not open", MessageBoxButtons.OK, MessageBoxIcon.Error);
     }
   }
 
